@@ -113,11 +113,11 @@ internal sealed partial class TelegramApiClient : ITelegramApi
         byte[] answer;
         try
         {
-            // Only transport failures become Uncertain. A cancellation of ct is not caught and
-            // reaches the caller unchanged.
+            // Only transport failures and HttpClient's timeout become Uncertain. A cancellation of ct
+            // is not caught and reaches the caller unchanged.
             response = await _http.SendAsync(request, ct);
         }
-        catch (TimeoutException reason)
+        catch (TaskCanceledException reason) when (reason.InnerException is TimeoutException)
         {
             throw Uncertain(operation, address, reason);
         }
