@@ -141,7 +141,7 @@ public sealed class TelegramBotApiStandIn : HttpMessageHandler
             }
 
             sends.Add(now);
-            var message = new StandInMessage(chat, _messages.Count(kept => kept.ChatId == chat) + 1, text);
+            var message = new StandInMessage(chat, _messages.Count(kept => string.Equals(kept.ChatId, chat, StringComparison.OrdinalIgnoreCase)) + 1, text);
             _messages.Add(message);
             return Accept(new { message_id = message.MessageId, date = now.ToUnixTimeSeconds(), text });
         }
