@@ -109,7 +109,7 @@ public sealed class TelegramNotificationPlugin : IPluginEndpoints, IPluginStatus
             // configuration est complète.
             return NotificationDeliveryResult.RetryLater(
                 null,
-                Renrelia.Hostpanel.Plugins.Telegram.Domain.FailureReasons.NotConfigured);
+                FailureReasons.NotConfigured);
         }
 
         // The store is handed in on each call rather than held by the notifier.
