@@ -29,7 +29,7 @@ public static class DeliveryResults
         // No report means no chat was addressed, so the result is a skip and not a delivery.
         if (reports.Count == 0)
         {
-            return NotificationDeliveryResult.Skipped("no_recipient");
+            return NotificationDeliveryResult.Skipped(DeliveryPlan.NoRecipient);
         }
 
         var retries = reports.Where(r => r.Outcome == DeliveryOutcome.RetryLater).ToList();
