@@ -207,12 +207,12 @@ public sealed class TelegramNotificationPlugin : IPluginEndpoints, IPluginStatus
     {
         // The secrets come from the same settings read as the client, so the text redacted is the
         // token actually used.
-        var client = _settings.ReadClient();
+        var clientOptions = _settings.ReadClient();
         options = _settings.ReadNotifications();
         return new TelegramNotifier(
-            new TelegramApiClient(_http, new PluginHttp(_time), client, _time),
+            new TelegramApiClient(_http, new PluginHttp(_time), clientOptions, _time),
             options,
-            MessageSafety.SecretsOf(client.BotToken),
+            MessageSafety.SecretsOf(clientOptions.BotToken),
             _time,
             _logger);
     }
